@@ -1,0 +1,7 @@
+internal struct Defines
+{
+    /// <summary>
+    /// Module name used to identify this module.
+    /// </summary>
+    public const string ModuleName = "TRANSFER";
+}
