@@ -341,9 +341,15 @@ namespace Ixvera.Dvcprx.Transfer
 			{
 				Dus.Trace2("Handling BitmapTransferReady");
 
+				// Connected and Disconnected close the handle of a transfer still running; its
+				// completion, arriving after that reset, has nothing left to do.
+				if (!mInner.Value.pendingTransfer)
+				{
+					Dus.Trace2("Bitmap transfer ready after a connection reset: ignored");
+					return;
+				}
 				Dus.Assert(mInner.Value.connectedClient != "", "No connected client");
 				Dus.Assert(mInner.Value.isConnectionValidated, "Missing connection validation");
-				Dus.Assert(mInner.Value.pendingTransfer, "Bitmap transfer ready while no pending bitmap transfer");
 
 				mInner.Value.timeReadFile = readfileTime;
 				mInner.Value.timeSocketTransfer = transferTime;

@@ -165,7 +165,7 @@ namespace Ixvera.Dvcprx.Transfer
             switch (info.bitmapType)
             {
                 case Ixvera.IFace.Bmmi.BitmapType.Cmyk:
-                    modelInfo.Type = Ixvera.IFace.Ceiadapteridatapath.BitmapType.Cmyk;
+                    modelInfo.Type = BitmapType.Cmyk;
                     break;
                 default:
                     Dus.Fatal("Transfer currently only supports bitmap type CMYK");
