@@ -166,9 +166,9 @@ namespace Ixvera.Dvcprx.Transfer
 			mActiveObject.Schedule(() =>
 			{
 				Dus.Trace2("Handling Connected for " + client);
-				// A new connection while one is still recorded resets the old state. If a file
-				// transfer was still running, its bitmap handle is closed here, so the old
-				// transfer cannot leave the handle open.
+				// A new connection while one is still recorded resets the old state, its queued
+				// request included. A bitmap still attached, its file transfer running or not, has
+				// its handle closed here, so the old request cannot leave the handle open.
 				if (mInner.Value.connectedClient != "")
 				{
 					Dus.Trace2("New IBTP connection: reset administration for old [" + mInner.Value.connectedClient + "] - new [" + client + "]");
@@ -176,7 +176,8 @@ namespace Ixvera.Dvcprx.Transfer
 					mInner.Value.isConnectionValidated = false;
 					mInner.Value.pendingRequest = false;
 					mInner.Value.bitmapId = 0;
-					if (mInner.Value.pendingTransfer)
+					mInner.Value.nextBitmapId = 0;
+					if (mInner.Value.bitmapHandle != null)
 					{
 						mInner.Value.pendingTransfer = false;
 						mInner.Value.bitmapHandle.Close();
@@ -197,7 +198,8 @@ namespace Ixvera.Dvcprx.Transfer
 				mInner.Value.isConnectionValidated = false;
 				mInner.Value.pendingRequest = false;
 				mInner.Value.bitmapId = 0;
-				if (mInner.Value.pendingTransfer)
+				mInner.Value.nextBitmapId = 0;
+				if (mInner.Value.bitmapHandle != null)
 				{
 					mInner.Value.pendingTransfer = false;
 					mInner.Value.bitmapHandle.Close();
@@ -377,6 +379,12 @@ namespace Ixvera.Dvcprx.Transfer
 				int nextBitmapId = mInner.Value.nextBitmapId;
 				mInner.Value.bitmapId = 0;
 				mInner.Value.nextBitmapId = 0;
+				// A request that never started its transfer still holds the attached bitmap.
+				if (mInner.Value.bitmapHandle != null)
+				{
+					mInner.Value.bitmapHandle.Close();
+					mInner.Value.bitmapHandle = null;
+				}
 				// end of all pending handshakes for this bitmap
 
 				Dus.Trace2("PERF: bitmap attach: " + mInner.Value.timeBitmapAttach +

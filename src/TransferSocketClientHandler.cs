@@ -21,7 +21,7 @@ namespace Ixvera.Dvcprx.Transfer
         {
             Dus.Trace2();
             mActiveObject = ActiveObjectFactory.CreateActiveObject();
-            mSocketStream = new NetworkStream(socket);
+            mSocketStream = new NetworkStream(socket, true);
         }
         
         public void Dispose()
@@ -88,6 +88,7 @@ namespace Ixvera.Dvcprx.Transfer
                         transferSize = Math.Min(lvBuffer.Length, dataSize - totalRead);
                         readFileTime.Start();
                     }
+                    readFileTime.Stop();
                 }
                 catch (Exception e)
                 {

@@ -84,7 +84,11 @@ namespace Ixvera.Dvcprx.Transfer
                 mInner.Value.mListener.Close();
                 mInner.Value.mListener = null;
             }
-            // The handler reference is dropped here without Dispose.
+            // The handler is disposed, which closes the client socket.
+            if (mInner.Value.mSocketClientHandler != null)
+            {
+                mInner.Value.mSocketClientHandler.Dispose();
+            }
             mInner.Value.mSocketClientHandler = null;
             mInner.Value.mTransferReady = null;
             GC.Collect();
@@ -157,8 +161,8 @@ namespace Ixvera.Dvcprx.Transfer
             mActiveObject.Schedule(() =>
             {
                 Dus.Trace2($"filename = {fileName}; offset = {fileOffset}; dataSize = {dataSize}");
-                // The callback is stored even when no client exists; it is then left pending and
-                // never called for this request.
+                // With no client the callback is called at once, with zero times, so its caller is
+                // not left waiting.
                 mInner.Value.mTransferReady = transferReady;
                 if (mInner.Value.mSocketClientHandler != null)
                 {
@@ -167,6 +171,7 @@ namespace Ixvera.Dvcprx.Transfer
                 else
                 {
                     Dus.Trace2("Bitmap transfer is not started: no socket client available!");
+                    TransferBitmapReady(0, 0);
                 }
             });
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -140,6 +141,27 @@ namespace Ixvera.Dvcprx.Transfer.Tests
         }
 
         [Fact]
+        public void NewEngineIsNotSentTheOldEnginesQueuedRequest()
+        {
+            BringUp();
+            Engine first = new Engine("RIP1", "127.0.0.1");
+            Assert.True(first.Validate());
+            first.BitmapRequest(new BitmapId { Id = 1 });
+            first.NextBitmapInfo();
+            first.BitmapRequest(new BitmapId { Id = 2 });
+
+            Engine second = new Engine("RIP1", "127.0.0.1");
+            Assert.True(second.Validate());
+            second.BitmapRequest(new BitmapId { Id = 1 });
+            second.NextBitmapInfo();
+            second.BitmapRequestReady(new BitmapId { Id = 1 });
+            // Answered once the handshake has ended and started any queued request.
+            Assert.True(second.Validate());
+            second.BitmapRequest(new BitmapId { Id = 1 });
+            Assert.Equal(1, second.NextBitmapInfo().BitmapId.Id);
+        }
+
+        [Fact]
         public void RequestReadyBeforeDataIsReadCompletesHandshake()
         {
             BringUp();
@@ -181,6 +203,29 @@ namespace Ixvera.Dvcprx.Transfer.Tests
             Assert.Equal(large, first.ReadData(large.Length));
             // The old transfer's completion arrives after the reset.
             Assert.True(second.Validate());
+        }
+
+        [Fact]
+        public void SocketServerAnswersEveryTransferWithItsTimes()
+        {
+            // Large enough for its file reads to take over a millisecond.
+            byte[] large = new byte[16 << 20];
+            string fileName = Path.Combine(mStore, "large");
+            File.WriteAllBytes(fileName, large);
+            using TransferSocketServer server = new TransferSocketServer(ActiveObjectFactory.CreateActiveObject(), "127.0.0.1");
+            BlockingCollection<long> readFileTimes = new BlockingCollection<long>();
+            Action<long, long> ready = (readFileTime, transferTime) => readFileTimes.Add(readFileTime);
+
+            // With no client yet the request is answered all the same.
+            server.TransferBitmap(fileName, 0, large.Length, ready);
+            Assert.True(readFileTimes.TryTake(out _, TimeSpan.FromSeconds(10)));
+
+            Engine engine = new Engine("RIP1", "127.0.0.1");
+            engine.ConnectDataSocket();
+            server.TransferBitmap(fileName, 0, large.Length, ready);
+            Assert.Equal(large, engine.ReadData(large.Length));
+            Assert.True(readFileTimes.TryTake(out long time, TimeSpan.FromSeconds(10)));
+            Assert.True(time > 0);
         }
 
         [Theory]
