@@ -93,7 +93,7 @@ namespace Ixvera.Dvcprx.Transfer
 					// If other number, assume engine where server peer name = "Slave" + lastnumber of ip address
 					if ( (mDataIpAddress != "localhost") && (mDataIpAddress != "127.0.0.1") )
 					{
-						String[] tokens = mDataIpAddress.Split((char)('.'));
+						String[] tokens = mDataIpAddress.Split('.');
 						Dus.Assert(tokens.Length == 4, "unexpected result");
 						mServerPeerName = "Slave" + tokens[3];
 					}
