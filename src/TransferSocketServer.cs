@@ -45,7 +45,7 @@ namespace Ixvera.Dvcprx.Transfer
         /// <summary>
         /// Fixed listening port; clients must connect to this port on the given IP.
         /// </summary>
-        private const int sTransferPort = 2345;
+        internal const int sTransferPort = 2345;
 
         public TransferSocketServer(IActiveObject activeObject, string ip)
         {

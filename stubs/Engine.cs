@@ -57,7 +57,7 @@ namespace Ixvera.Dvcprx.Transfer.Stubs
             {
                 try
                 {
-                    mDataSocket = new TcpClient(mDataIpAddress, 2345) { ReceiveTimeout = (int)sReplyTimeout.TotalMilliseconds };
+                    mDataSocket = new TcpClient(mDataIpAddress, TransferSocketServer.sTransferPort) { ReceiveTimeout = (int)sReplyTimeout.TotalMilliseconds };
                     break;
                 }
                 catch (SocketException) when (waited.Elapsed < sReplyTimeout)
